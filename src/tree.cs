@@ -59,6 +59,12 @@ namespace SkillDrasil
         public const int KeystoneSpent = 15;
     }
 
+    // The five branches, in TreeDef.BranchNames' order: code casts 0..4 to it.
+    public enum Branch { Warrior, Hunter, Seidr, Wanderer, Artisan }
+
+    // Why TreeState.CanSpend refuses a node; None when it can be bought.
+    public enum Block { None, Maxed, NeedSpent, NeedPerk, KeystoneTaken, NoPoints }
+
     // the tree itself.
     public static class TreeDef
     {

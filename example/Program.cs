@@ -43,9 +43,11 @@ public static class Host
         Menu();
     }
 
-    // the main menu, with a new GUI
+    // the main menu, with a new GUI and no player
     public static void Menu()
     {
+        if (Player.m_localPlayer) UnityEngine.Object.Destroy(Player.m_localPlayer);
+        Player.m_localPlayer = null;
         FejdStartup.instance = new FejdStartup();
         GUIManager.NewCustomGUI();
     }

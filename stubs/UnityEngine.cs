@@ -12,7 +12,7 @@ namespace UnityEngine
 {
     public class Object
     {
-        public string name { get; set; }
+        public string name { get; set; } = "";
         internal bool destroyed;
 
         internal virtual bool Alive => !destroyed;

@@ -39,6 +39,13 @@ static class Started
     // Typed lines, as the host reads them; what they printed.
     public static string Run(params string[] lines) => Capture(() => { foreach (var line in lines) Host.Do(line); });
 
+    // A new console with devcommands on.
+    public static void Cheats()
+    {
+        global::Console.instance = new global::Console();
+        Run("devcommands");
+    }
+
     // Into the world with a character file of these lines.
     public static string Play(params string[] characterLines)
     {

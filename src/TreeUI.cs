@@ -651,11 +651,11 @@ static class TreeUI
             }
         }
 
+        Refresh();
         for (int i = 0; i < 5; i++)
         {
             tabs[i].interactable = true;
         }
-        Refresh();
     }
 
     /// Valheim's own text for a skill, or an empty string when there is none.

@@ -39,6 +39,13 @@ static class Started
     // Typed lines, as the host reads them; what they printed.
     public static string Run(params string[] lines) => Capture(() => { foreach (var line in lines) Host.Do(line); });
 
+    // What shows the game's console, a text input, the menu, chat or the inventory.
+    public static readonly Action<bool>[] Overlays =
+    {
+        v => global::Console.s_visible = v, v => TextInput.s_visible = v, v => Menu.s_visible = v,
+        v => Chat.instance.m_hasFocus = v, v => InventoryGui.s_visible = v,
+    };
+
     // A new console with devcommands on.
     public static void Cheats()
     {

@@ -1,4 +1,3 @@
-using System;
 using Jotunn.Managers;
 using SkillDrasil;
 using Xunit;
@@ -27,12 +26,7 @@ public class WindowTests
         Started.Run("key K", "click Close");
         Assert.False(TreeUI.IsOpen);
 
-        var shown = new Action<bool>[]
-        {
-            v => global::Console.s_visible = v, v => TextInput.s_visible = v, v => Menu.s_visible = v,
-            v => Chat.instance.m_hasFocus = v, v => InventoryGui.s_visible = v,
-        };
-        foreach (var show in shown)
+        foreach (var show in Started.Overlays)
         {
             show(true);
             Started.Run("key K");

@@ -72,10 +72,7 @@ static class ReleaseServer
     // Answers Body to each request and notes the path asked for.
     public static string Start()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var url = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
+        var url = "http://127.0.0.1:" + FreePort();
         var http = new HttpListener();
         http.Prefixes.Add(url + "/");
         http.Start();
@@ -92,5 +89,15 @@ static class ReleaseServer
             }
         }) { IsBackground = true }.Start();
         return url;
+    }
+
+    // a loopback port that nothing listens on
+    public static int FreePort()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        return port;
     }
 }

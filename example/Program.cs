@@ -20,6 +20,7 @@ public static class Host
     public const float FrameSeconds = 0.1f;
     public static string CharacterFile = "character.txt";
     static Plugin plugin;
+    static readonly MethodInfo pluginUpdate = typeof(Plugin).GetMethod("Update", BindingFlags.Instance | BindingFlags.NonPublic);
     static GameObject pointer;   // the element under the pointer
 
     public static void Main(string[] args)
@@ -102,7 +103,7 @@ public static class Host
     public static void Frame()
     {
         Time.time += FrameSeconds;
-        typeof(Plugin).GetMethod("Update", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(plugin, null);
+        pluginUpdate.Invoke(plugin, null);
         if (Player.m_localPlayer) Player.m_localPlayer.Update();
         ZInput.Held.Clear();
         ZInput.Down.Clear();

@@ -10,8 +10,8 @@ public class UpdateTests
     [Fact]
     public void ANewerReleaseShowsAButtonOnTheMainMenu()
     {
-        Assert.Contains("/repos/PritaRex/SkillDrasil/releases/latest", ReleaseServer.Requests);
         Assert.Contains($"[Warning: SkillDrasil] SkillDrasil v9.9.9 is available (installed 0.3.2): {Releases}", Started.StartLog);
+        Assert.Contains("/repos/PritaRex/SkillDrasil/releases/latest", ReleaseServer.Requests);
         Host.Menu();
         Assert.Equal("[SkillDrasil v9.9.9 available - click to open]\n", Host.Screen());
         Assert.Contains("OpenURL " + Releases, Started.Run("click SkillDrasil v9.9.9"));

@@ -606,7 +606,7 @@ static class TreeUI
         int rank = s.Rank(id);
         var block = s.CanSpend(id, out int points);
         string status = block == Block.Maxed ? SkillDrasil.L.T("tip_maxed") :
-                        block == Block.None ? SkillDrasil.L.T("tip_learn", rank, n.MaxRank) : L.Reason(block, points, n.Branch);
+                        block == Block.None ? SkillDrasil.L.T("tip_learn", rank, rank + 1) : L.Reason(block, points, n.Branch);
         tooltipText.text = $"<color=#ffb347>{L.Name(n)}</color>  {rank}/{n.MaxRank}\n{status}";
         tooltip.gameObject.SetActive(true);
     }

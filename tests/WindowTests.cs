@@ -74,7 +74,7 @@ public class WindowTests
         Started.Run("hover Swords");
         Assert.EndsWith("\nSwords\nMastery  ·  Warrior\n+20 Swords skill levels per rank.\n[skill_swords_description]\n" +
             "Level 0  →  20 at rank 1\nReady to learn  ·  click to select\nWarrior:  1 unspent  ·  0 spent\n0 / 143 XP to next point\n" +
-            "Swords  0/5\nClick, then Learn  (0 → 5)\n", Host.Screen());
+            "Swords  0/5\nClick, then Learn  (0 → 1)\n", Host.Screen());
 
         Started.Run("click Swords");
         Assert.Contains("\nReady to learn\n[Learn (Warrior point)]\n", Host.Screen());

@@ -39,7 +39,7 @@ internal static class SkillPatches
         // Severed lowers the effective rank by one. Example: rank 3 gives 60, severed rank 2 gives
         // 40, before status effect modifiers.
         if (r > 0 && Tree.Severed(__instance.m_player)) r--;
-        float pct = r * 20;
+        float pct = r * TreeDef.LevelsPerRank;
         __instance.m_player.GetSEMan().ModifySkillLevel(skillType, ref pct);
         __result = Mathf.Floor(pct);
         return false;

@@ -39,7 +39,7 @@ internal static class Tree
         owner = p;
         migratedPoints = 0;
         // A missing key leaves raw null, which Parse receives as is.
-        p.m_customData.TryGetValue("SkillDrasil", out var raw);
+        p.m_customData.TryGetValue(TreeState.Key, out var raw);
         state = TreeState.Parse(raw);
 
         if (state is not null) return;
@@ -81,7 +81,7 @@ internal static class Tree
     {
         // Skipped for any player other than the bound owner, so a remote player's data is never
         // overwritten with the local tree.
-        if (p == owner && state is not null) p.m_customData["SkillDrasil"] = state.Serialize();
+        if (p == owner && state is not null) p.m_customData[TreeState.Key] = state.Serialize();
     }
 
     public static void OnSpawned(Player p)
@@ -121,7 +121,7 @@ internal static class Tree
         var st = For(p);
         // Claim is counted per key, so it must return true only for a milestone not claimed
         // before, or the message repeats every 5 seconds.
-        var claimed = ZoneSystem.instance.GetGlobalKeys().Where(k => k.StartsWith("defeated_"))
+        var claimed = ZoneSystem.instance.GetGlobalKeys().Where(k => k.StartsWith(TreeDef.BossKeyPrefix))
             .Concat(p.m_knownBiome.Where(TreeDef.MilestoneBiomes.Contains)).Count(st.Claim);
         if (claimed > 0) p.Message(MessageHud.MessageType.TopLeft, L.T("msg_milestone", claimed));
     }

@@ -20,8 +20,8 @@ namespace SkillDrasil
     // ================================================================================
     public sealed class TreeState
     {
-        public readonly float[] Xp = new float[5];
-        public readonly int[] Earned = new int[5];
+        public readonly float[] Xp = new float[Branches];
+        public readonly int[] Earned = new int[Branches];
         public readonly Dictionary<string, int> Ranks = new Dictionary<string, int>();
         public readonly HashSet<string> Claimed = new HashSet<string>();
         public int FreeEarned;
@@ -45,7 +45,7 @@ namespace SkillDrasil
                 // Rank bought beyond a branch's earned points is charged to the free pool, branch
                 // by branch. For example, Earned 3 and Spent 5 in one branch uses 2 free points,
                 // even if another branch has points left over.
-                for (var i = 0; i < 5; i++) over += Math.Max(0, Spent((Branch)i) - Earned[i]);
+                for (var i = 0; i < Branches; i++) over += Math.Max(0, Spent((Branch)i) - Earned[i]);
                 // This can fall below zero when overspending exceeds FreeEarned. CanSpend treats
                 // any value of zero or less as no free points.
                 return FreeEarned - over;
@@ -124,14 +124,14 @@ namespace SkillDrasil
             // factor is clamped to 0..1 and means the share lost: 0.25 keeps 75% of each branch's
             // unspent XP. Earned points and ranks are untouched.
             var f = 1f - Math.Max(0f, Math.Min(1f, factor));
-            for (var i = 0; i < 5; i++) Xp[i] *= f;
+            for (var i = 0; i < Branches; i++) Xp[i] *= f;
         }
 
         // Claims and free points survive, so milestones are not paid twice.
         public void Wipe()
         {
-            Array.Clear(Xp, 0, 5);
-            Array.Clear(Earned, 0, 5);
+            Array.Clear(Xp, 0, Branches);
+            Array.Clear(Earned, 0, Branches);
             Ranks.Clear();
         }
 
@@ -148,7 +148,7 @@ namespace SkillDrasil
         {
             var s = new TreeState();
             foreach (var kv in vanillaLevels)
-                if (TreeDef.BySkill.TryGetValue(kv.Key, out var node)) s.Earned[(int)node.Branch] += (int)(kv.Value / 20f);
+                if (TreeDef.BySkill.TryGetValue(kv.Key, out var node)) s.Earned[(int)node.Branch] += (int)(kv.Value / TreeDef.LevelsPerRank);
             return s;
         }
 
@@ -572,9 +572,9 @@ namespace SkillDrasil
         }
 
         /// <summary>
-        /// Mastery effect text always states 20 levels per rank.
+        /// Mastery effect text always states TreeDef.LevelsPerRank levels per rank.
         /// </summary>
-        public static string Effect(Node n) => n.IsMastery ? T("mastery_effect", 20, Name(n)) : T("effect_" + n.Id);
+        public static string Effect(Node n) => n.IsMastery ? T("mastery_effect", TreeDef.LevelsPerRank, Name(n)) : T("effect_" + n.Id);
         public static string Lore(Node n) => T("lore_" + n.Id);
 
         public static string Reason(Block block, int need, Branch b)

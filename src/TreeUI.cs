@@ -559,7 +559,7 @@ static class TreeUI
         {
             // While severed, a learned mastery counts one level less.
             int counted = severed && rank > 0 ? rank - 1 : rank;
-            cardNow.text = rank >= n.MaxRank ? SkillDrasil.L.T("level_max", counted * 20) : SkillDrasil.L.T("level_next", counted * 20, (counted + 1) * 20, rank + 1);
+            cardNow.text = rank >= n.MaxRank ? SkillDrasil.L.T("level_max", counted * TreeDef.LevelsPerRank) : SkillDrasil.L.T("level_next", counted * TreeDef.LevelsPerRank, (counted + 1) * TreeDef.LevelsPerRank, rank + 1);
         }
         else if (rank == 0)
         {

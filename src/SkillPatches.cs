@@ -39,9 +39,9 @@ internal static class SkillPatches
         // Severed lowers the effective rank by one. Example: rank 3 gives 60, severed rank 2 gives
         // 40, before status effect modifiers.
         if (r > 0 && Tree.Severed(__instance.m_player)) r--;
-        float pct = r * TreeDef.LevelsPerRank;
-        __instance.m_player.GetSEMan().ModifySkillLevel(skillType, ref pct);
-        __result = Mathf.Floor(pct);
+        float level = r * TreeDef.LevelsPerRank;
+        __instance.m_player.GetSEMan().ModifySkillLevel(skillType, ref level);
+        __result = Mathf.Floor(level);
         return false;
     }
 
@@ -73,12 +73,12 @@ internal static class SkillPatches
 
         // Same fraction vanilla uses, applied both to tree XP and to skills outside the tree.
         // Example: 0.25 lowers a level 40 skill to 30.
-        var keep = __instance.m_DeathLowerFactor * Game.m_skillReductionRate;
-        st.LoseXp(keep);
+        var loss = __instance.m_DeathLowerFactor * Game.m_skillReductionRate;
+        st.LoseXp(loss);
         foreach (var kv in __instance.m_skillData)
         {
             if (InTree(kv.Key, out _)) continue;
-            kv.Value.m_level -= kv.Value.m_level * keep;
+            kv.Value.m_level -= kv.Value.m_level * loss;
             kv.Value.m_accumulator = 0;
         }
         // The Severed effect is not applied here but on the next spawn, since this runs before the

@@ -344,12 +344,12 @@ static class TreeUI
     {
         var p = canvas.transform;
         var masteries = TreeDef.Nodes.Where(n => n.Branch == b && n.IsMastery).ToArray();
-        var keystones = TreeDef.Nodes.Where(n => n.Branch == b && !n.IsMastery && !n.IsAbility).OrderBy(n => n.Tier).ToArray();
+        var perks = TreeDef.Nodes.Where(n => n.Branch == b && !n.IsMastery && !n.IsAbility).OrderBy(n => n.Tier).ToArray();
         var ability = TreeDef.Nodes.First(n => n.Branch == b && n.IsAbility);
 
         // Roots run from the trunk's base out to each mastery.
         float spacing = masteries.Length > 1 ? Mathf.Min(150f, 600f / (masteries.Length - 1)) : 0f;
-        var mastery = masteries.Select((n, i) =>
+        var masteryPos = masteries.Select((n, i) =>
         {
             float dx = (i - (masteries.Length - 1) / 2f) * spacing;
             return new Vector2(dx, -220f + 45f * (dx / 330f) * (dx / 330f));
@@ -357,7 +357,7 @@ static class TreeUI
         var trunkBase = new Vector2(0f, TrunkBase);
         for (int i = 0; i < masteries.Length; i++)
         {
-            roots.Add((Line(p, trunkBase, mastery[i], 6f, Bark), masteries[i].Id));
+            roots.Add((Line(p, trunkBase, masteryPos[i], 6f, Bark), masteries[i].Id));
         }
 
         // The trunk itself, and a fill that rises as branch points are spent.
@@ -368,7 +368,7 @@ static class TreeUI
         // A gate on the trunk per tier, at the height of the points it needs. A keystone sits
         // above its gate; other perks branch off to either side.
         var anchors = new Dictionary<string, Vector2>();
-        foreach (var tier in keystones.GroupBy(n => n.Tier))
+        foreach (var tier in perks.GroupBy(n => n.Tier))
         {
             var first = tier.First();
             float gateY = GateY(first.RequiredSpent(1));
@@ -396,14 +396,14 @@ static class TreeUI
 
         // The ability hangs off the first node of the first tier.
         var abilityPos = new Vector2(-322f, GateY(3));
-        Line(p, anchors[keystones.First(n => n.Tier == 1).Id], abilityPos, 6f, Bark);
+        Line(p, anchors[perks.First(n => n.Tier == 1).Id], abilityPos, 6f, Bark);
 
         views[ability.Id] = BuildNode(p, ability, abilityPos, 56f);
         for (int i = 0; i < masteries.Length; i++)
         {
-            views[masteries[i].Id] = BuildNode(p, masteries[i], mastery[i], 60f);
+            views[masteries[i].Id] = BuildNode(p, masteries[i], masteryPos[i], 60f);
         }
-        foreach (var node in keystones)
+        foreach (var node in perks)
         {
             views[node.Id] = BuildNode(p, node, anchors[node.Id], node.IsKeystone ? 78f : 64f);
         }

@@ -185,18 +185,18 @@ namespace SkillDrasil
 
                 case "huntersmark":
                 {
-                    int n1 = 0;
+                    int marked = 0;
                     var hits = new List<Character>();
                     Character.GetCharactersInRange(at, MarkRange, hits);
                     foreach (var c in hits)
                     {
                         if (c == p || c.IsDead() || !BaseAI.IsEnemy(p, c)) continue;
                         c.GetSEMan().AddStatusEffect(def.Hash, resetTime: true);
-                        n1++;
+                        marked++;
                     }
                     // If no enemy was marked, the method returns before the cooldown is set, so a
                     // cast with no targets costs nothing.
-                    if (n1 == 0) { p.Message(MessageHud.MessageType.TopLeft, L.T("ability_no_targets")); return; }
+                    if (marked == 0) { p.Message(MessageHud.MessageType.TopLeft, L.T("ability_no_targets")); return; }
                     break;
                 }
 
@@ -377,10 +377,10 @@ namespace SkillDrasil
     {
         public override void ModifyAttackStaminaUsage(float baseStaminaUse, ref float staminaUse)
         {
-            Skills.SkillType st = (m_character as Humanoid)?.GetCurrentWeapon()?.m_shared.m_skillType ?? Skills.SkillType.None;
+            Skills.SkillType skill = (m_character as Humanoid)?.GetCurrentWeapon()?.m_shared.m_skillType ?? Skills.SkillType.None;
             // Only attacks with a pickaxe or an axe become free. No weapon, or any other skill
             // type, keeps the normal cost.
-            if (st == Skills.SkillType.Pickaxes || st == Skills.SkillType.Axes)
+            if (skill == Skills.SkillType.Pickaxes || skill == Skills.SkillType.Axes)
                 staminaUse = 0f;
         }
         public override void ModifyHomeItemStaminaUsage(float baseStaminaUse, ref float staminaUse)

@@ -72,9 +72,8 @@ internal static class Tree
     /// </summary>
     public static int PerkRank(string id)
     {
-        var p = Player.m_localPlayer;
         var r = Local?.Rank(id) ?? 0;
-        return r > 0 && TreeDef.ById[id].Tier >= 3 && Severed(p) ? 0 : r;
+        return r > 0 && TreeDef.ById[id].Tier >= 3 && Severed(Player.m_localPlayer) ? 0 : r;
     }
 
     public static void Save(Player p)

@@ -108,7 +108,7 @@ static class TreeUI
             points += Mathf.Max(0, tree.FreeAvailable);
         }
 
-        if (points <= 0 || IsOpen || !Plugin.ShowPointsHint.Value || !(bool)GUIManager.CustomGUIFront)
+        if (points <= 0 || IsOpen || !Plugin.ShowPointsHint.Value || !GUIManager.CustomGUIFront)
         {
             if (hudHint)
             {
@@ -128,7 +128,7 @@ static class TreeUI
             hudHint.raycastTarget = false;
         }
 
-        hudHint.text = SkillDrasil.L.T("hud_points", points, Plugin.OpenKey.Value);
+        hudHint.text = L.T("hud_points", points, Plugin.OpenKey.Value);
         hudHint.gameObject.SetActive(true);
     }
 
@@ -275,7 +275,7 @@ static class TreeUI
             GUIManager.Instance.NorseBold, TextAnchor.MiddleLeft);
         freeText = Label(t, "", new Vector2(160f, 344f), 480f, 30f, 22, GUIManager.Instance.ValheimOrange, align: TextAnchor.MiddleRight);
         severedText = Label(t, "", new Vector2(160f, 318f), 480f, 24f, 15, Bad, align: TextAnchor.MiddleRight);
-        MakeButton(t, SkillDrasil.L.T("close"), new Vector2(500f, 336f), 130f, 38f, Close);
+        MakeButton(t, L.T("close"), new Vector2(500f, 336f), 130f, 38f, Close);
 
         for (int i = 0; i < 5; i++)
         {
@@ -286,7 +286,7 @@ static class TreeUI
             tabIcons[i] = Img(button.transform, new Vector2(-84f, 0f), new Vector2(36f, 36f), Pale, BranchIcon(branch));
             tabs[i] = button;
         }
-        otherButton = MakeButton(t, SkillDrasil.L.T("other_skills"), new Vector2(-140f, 336f), 190f, 38f, ShowOther);
+        otherButton = MakeButton(t, L.T("other_skills"), new Vector2(-140f, 336f), 190f, 38f, ShowOther);
 
         canvas = Img(t, new Vector2(-195f, -60f), new Vector2(740f, 590f), Shade).rectTransform;
         BuildCard(Img(t, new Vector2(385f, -60f), new Vector2(390f, 590f), Shade).transform);
@@ -455,9 +455,9 @@ static class TreeUI
             return;
         }
         bool severed = Tree.Severed(Player.m_localPlayer);
-        freeText.text = SkillDrasil.L.T("free", s.FreeAvailable);
+        freeText.text = L.T("free", s.FreeAvailable);
         otherButton.gameObject.SetActive(OtherSkills().Any());
-        severedText.text = severed ? SkillDrasil.L.T("severed_banner") : "";
+        severedText.text = severed ? L.T("severed_banner") : "";
 
         for (int i = 0; i < 5; i++)
         {
@@ -499,13 +499,13 @@ static class TreeUI
             cardFrame.sprite = Icons.Get("frame_perk");
             cardIcon.sprite = Icons.Get("quickstudy");
             cardIcon.color = Gold;
-            cardName.text = SkillDrasil.L.T("other_skills");
+            cardName.text = L.T("other_skills");
             cardKind.text = "";
             foreach (var pip in cardPips)
             {
                 pip.enabled = false;
             }
-            cardEffect.text = SkillDrasil.L.T("other_help");
+            cardEffect.text = L.T("other_help");
             cardLore.text = cardNow.text = cardReq.text = "";
             learn.gameObject.SetActive(false);
             return;
@@ -513,9 +513,9 @@ static class TreeUI
 
         int ti = (int)tab;
         float need = TreeState.PointCost(s.Earned[ti], Plugin.FirstPointXp.Value, Plugin.CostExponent.Value);
-        branchLine.text = SkillDrasil.L.T("branch_line", L.Branch(tab), s.BranchAvailable(tab), s.Spent(tab));
+        branchLine.text = L.T("branch_line", L.Branch(tab), s.BranchAvailable(tab), s.Spent(tab));
         xpFill.rectTransform.sizeDelta = new Vector2(320f * Mathf.Clamp01(s.Xp[ti] / need), 10f);
-        xpText.text = SkillDrasil.L.T("xp", s.Xp[ti].ToString("0"), need.ToString("0"));
+        xpText.text = L.T("xp", s.Xp[ti].ToString("0"), need.ToString("0"));
 
         var focus = hovered ?? selected;
         if (focus == null)
@@ -524,14 +524,14 @@ static class TreeUI
             cardIcon.sprite = BranchIcon(tab);
             cardIcon.color = Gold;
             cardName.text = L.Branch(tab);
-            cardKind.text = SkillDrasil.L.T("branch_kind");
+            cardKind.text = L.T("branch_kind");
             foreach (var pip in cardPips)
             {
                 pip.enabled = false;
             }
-            cardEffect.text = SkillDrasil.L.T("branch_help");
+            cardEffect.text = L.T("branch_help");
             cardLore.text = L.BranchLore(tab);
-            cardNow.text = SkillDrasil.L.T("hover_help");
+            cardNow.text = L.T("hover_help");
             cardReq.text = "";
             learn.gameObject.SetActive(false);
             return;
@@ -544,10 +544,10 @@ static class TreeUI
         cardIcon.sprite = IconOf(n);
         cardIcon.color = rank > 0 ? Gold : block == Block.None ? Pale : Dim;
         cardName.text = L.Name(n);
-        cardKind.text = n.IsMastery ? SkillDrasil.L.T("kind_mastery", L.Branch(tab)) :
-                        n.IsKeystone ? SkillDrasil.L.T("kind_keystone", L.Branch(tab)) :
-                        n.IsAbility ? SkillDrasil.L.T("kind_ability", L.Branch(tab)) :
-                        SkillDrasil.L.T("kind_perk", n.Tier, L.Branch(tab));
+        cardKind.text = n.IsMastery ? L.T("kind_mastery", L.Branch(tab)) :
+                        n.IsKeystone ? L.T("kind_keystone", L.Branch(tab)) :
+                        n.IsAbility ? L.T("kind_ability", L.Branch(tab)) :
+                        L.T("kind_perk", n.Tier, L.Branch(tab));
         for (int i = 0; i < cardPips.Length; i++)
         {
             cardPips[i].enabled = n.MaxRank > 1 && i < n.MaxRank;
@@ -559,23 +559,23 @@ static class TreeUI
         {
             // While severed, a learned mastery counts one level less.
             int counted = severed && rank > 0 ? rank - 1 : rank;
-            cardNow.text = rank >= n.MaxRank ? SkillDrasil.L.T("level_max", counted * TreeDef.LevelsPerRank) : SkillDrasil.L.T("level_next", counted * TreeDef.LevelsPerRank, (counted + 1) * TreeDef.LevelsPerRank, rank + 1);
+            cardNow.text = rank >= n.MaxRank ? L.T("level_max", counted * TreeDef.LevelsPerRank) : L.T("level_next", counted * TreeDef.LevelsPerRank, (counted + 1) * TreeDef.LevelsPerRank, rank + 1);
         }
         else if (rank == 0)
         {
-            cardNow.text = SkillDrasil.L.T("not_learned");
+            cardNow.text = L.T("not_learned");
         }
         else if (n.IsAbility)
         {
-            cardNow.text = SkillDrasil.L.T("ability_key", Abilities.KeyLabel(n.Branch));
+            cardNow.text = L.T("ability_key", Abilities.KeyLabel(n.Branch));
         }
         else if (n.Tier >= 3 && severed)
         {
-            cardNow.text = SkillDrasil.L.T("learned_inactive");
+            cardNow.text = L.T("learned_inactive");
         }
         else
         {
-            cardNow.text = n.MaxRank > 1 ? SkillDrasil.L.T("rank_of", rank, n.MaxRank) : SkillDrasil.L.T("learned");
+            cardNow.text = n.MaxRank > 1 ? L.T("rank_of", rank, n.MaxRank) : L.T("learned");
         }
         cardReq.text = block == Block.Maxed ? "" : L.Reason(block, points, n.Branch);
         cardReq.color = block == Block.None ? Good : Bad;
@@ -586,12 +586,12 @@ static class TreeUI
         {
             learn.interactable = block == Block.None;
             learnLabel.text = s.BranchAvailable(n.Branch) > 0
-                ? SkillDrasil.L.T("learn_branch", L.Branch(tab))
-                : SkillDrasil.L.T("learn_free");
+                ? L.T("learn_branch", L.Branch(tab))
+                : L.T("learn_free");
         }
         else if (focus != selected && block == Block.None)
         {
-            cardReq.text += "  ·  " + SkillDrasil.L.T("click_select");
+            cardReq.text += "  ·  " + L.T("click_select");
         }
     }
 
@@ -605,8 +605,8 @@ static class TreeUI
         var n = TreeDef.ById[id];
         int rank = s.Rank(id);
         var block = s.CanSpend(id, out int points);
-        string status = block == Block.Maxed ? SkillDrasil.L.T("tip_maxed") :
-                        block == Block.None ? SkillDrasil.L.T("tip_learn", rank, rank + 1) : L.Reason(block, points, n.Branch);
+        string status = block == Block.Maxed ? L.T("tip_maxed") :
+                        block == Block.None ? L.T("tip_learn", rank, rank + 1) : L.Reason(block, points, n.Branch);
         tooltipText.text = $"<color=#ffb347>{L.Name(n)}</color>  {rank}/{n.MaxRank}\n{status}";
         tooltip.gameObject.SetActive(true);
     }
@@ -643,7 +643,7 @@ static class TreeUI
             Img(p, new Vector2(-300f, y), new Vector2(36, 36), Color.white, skills.GetSkillDef(type)?.m_icon);
             Label(p, Localization.instance.Localize("$skill_" + type.ToString().ToLowerInvariant()),
                 new Vector2(-60f, y), 420f, 30f, 18, Color.white, align: TextAnchor.MiddleLeft);
-            Label(p, SkillDrasil.L.T("other_level", Mathf.FloorToInt(skills.GetSkillLevel(type))), new Vector2(250f, y), 160f,
+            Label(p, L.T("other_level", Mathf.FloorToInt(skills.GetSkillLevel(type))), new Vector2(250f, y), 160f,
                 30f, 18, GUIManager.Instance.ValheimOrange, align: TextAnchor.MiddleRight);
             if ((y -= 44f) < -270f)
             {

@@ -74,7 +74,7 @@ namespace SkillDrasil
         {
             // Alpha0..Alpha9 are consecutive enum values, so the offset gives the digit. Alpha3
             // shows as "3".
-            if ((int)k >= (int)KeyCode.Alpha0 && (int)k <= (int)KeyCode.Alpha9) return ((int)k - (int)KeyCode.Alpha0).ToString();
+            if (k >= KeyCode.Alpha0 && k <= KeyCode.Alpha9) return (k - KeyCode.Alpha0).ToString();
             if (k == KeyCode.LeftAlt || k == KeyCode.RightAlt)     return "Alt";
             if (k == KeyCode.LeftControl || k == KeyCode.RightControl) return "Ctrl";
             if (k == KeyCode.LeftShift || k == KeyCode.RightShift) return "Shift";
@@ -281,12 +281,11 @@ namespace SkillDrasil
         static Slot MakeSlot(Node n)
         {
             GUIManager gui = GUIManager.Instance;
-            var pos = new Vector2(1f, 0f);
 
             GameObject root = new GameObject("SkillDrasil_" + n.Id, typeof(RectTransform));
             RectTransform rt = (RectTransform)root.transform;
             rt.SetParent(GUIManager.CustomGUIFront.transform, false);
-            rt.anchorMin = rt.anchorMax = pos;
+            rt.anchorMin = rt.anchorMax = new Vector2(1f, 0f);
             rt.sizeDelta = new Vector2(58, 58);
 
             Slot s = new Slot { Root = root };
